@@ -1,0 +1,2 @@
+-- Beispiel-Addon für den Website-Stand-in
+print("Gildenbank geladen")

@@ -1,0 +1,4 @@
+-- Landador WebData
+LandadorWebData = {
+  generated = 0,
+}
