@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the Landador starter here, under Mono, with what it needs from stubs/: a WoW folder made
-# for this run and the website stand-in at http://127.0.0.1:$PORT serving the add-ons of
-# stubs/example, zipped. STARTER_VERSION=1.7.0 also serves this build as a newer starter.
+# for this run (with the game stand-in as _forever_/Wow.exe), the user32 stand-in beside the
+# program, and the website stand-in at http://127.0.0.1:$PORT serving stubs/example, zipped. STARTER_VERSION=1.7.0 also serves this build as a newer starter.
 # Further arguments go to the starter (--test, --spielen, --bild shot.png, ...).
 # Without a DISPLAY it runs under xvfb-run.
 set -euo pipefail
@@ -12,6 +12,8 @@ dotnet build -v q -nologo Landador.csproj >/dev/null
 dotnet build -v q -nologo stubs/website/LandadorWebsite.csproj >/dev/null
 mkdir -p "$run/app" "$run/served" "$run/wow/World of Warcraft/_forever_"
 cp bin/Debug/net48/Landador-Starter.exe "$run/app/"
+gcc -shared -fPIC -o "$run/app/libuser32.so" stubs/user32.c
+gcc -o "$run/wow/World of Warcraft/_forever_/Wow.exe" stubs/wow.c
 
 # Each add-on folder becomes <Name>-<Version>.zip, the version taken from its .toc.
 for a in stubs/example/*/; do
