@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the Landador starter here, under Mono, with what it needs from stubs/: a WoW folder made
 # for this run (with the game stand-in as _forever_/Wow.exe), the user32 stand-in beside the
-# program, and the website stand-in at http://127.0.0.1:$PORT serving stubs/example, zipped. STARTER_VERSION=1.7.0 also serves this build as a newer starter.
+# program, and the website stand-in at http://127.0.0.1:$PORT serving stubs/example, zipped.
+# STARTER_VERSION=1.7.0 also serves this build as a newer starter.
 # Further arguments go to the starter (--test, --spielen, --bild shot.png, ...).
 # Without a DISPLAY it runs under xvfb-run.
 set -euo pipefail
