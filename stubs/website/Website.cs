@@ -113,9 +113,10 @@ namespace Landador.Stubs
             var d = new Dictionary<string, object>();
             if (withToc)
             {
+                string toc = Toc(file, v.Key);
                 d["name"] = v.Key;
-                d["title"] = TocField(file, v.Key, "Title");
-                d["text"] = TocField(file, v.Key, "Notes");
+                d["title"] = TocField(toc, "Title");
+                d["text"] = TocField(toc, "Notes");
             }
             d["version"] = v.Value;
             d["file"] = "/download/" + file;
@@ -124,24 +125,22 @@ namespace Landador.Stubs
             return d;
         }
 
-        // "## Title: …" or "## Notes: …" from <name>/<name>.toc in the zip; "" where it has none.
-        private static string TocField(string zip, string name, string field)
+        // <name>/<name>.toc in the zip; "" where it has none.
+        private static string Toc(string zip, string name)
         {
             using (ZipArchive a = ZipFile.OpenRead(Path.Combine(dir, zip)))
             {
                 ZipArchiveEntry toc = a.GetEntry(name + "/" + name + ".toc");
                 if (toc == null) return "";
-                using (var r = new StreamReader(toc.Open(), Encoding.UTF8))
-                {
-                    string line;
-                    while ((line = r.ReadLine()) != null)
-                    {
-                        var m = Regex.Match(line, @"^\s*##\s*" + field + @"\s*:\s*(.*?)\s*$");
-                        if (m.Success) return m.Groups[1].Value;
-                    }
-                }
+                using (var r = new StreamReader(toc.Open(), Encoding.UTF8)) return r.ReadToEnd();
             }
-            return "";
+        }
+
+        // "## Title: …" or "## Notes: …" from a .toc; "" where it has none.
+        private static string TocField(string toc, string field)
+        {
+            var m = Regex.Match(toc, @"^[ \t]*##[ \t]*" + field + @"[ \t]*:[ \t]*(.*?)[ \t]*\r?$", RegexOptions.Multiline);
+            return m.Success ? m.Groups[1].Value : "";
         }
 
         private static string Sha256(string file)
