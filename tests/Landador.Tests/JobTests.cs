@@ -18,6 +18,14 @@ namespace Landador.Tests
             return Path.Combine(wow, "_forever_", "Interface", "AddOns", name, file ?? name + ".toc");
         }
 
+        // Presses SPIELEN once it is enabled, until the window shows this text.
+        private static bool PressPlayUntil(Form f, string text)
+        {
+            Button play = f.Controls.OfType<Button>().First(b => b.Text == "SPIELEN");
+            if (play.Enabled) play.PerformClick();
+            return Sandbox.Texts(f).Contains(text);
+        }
+
         [Fact]
         public void Start_ShowsTheWowFolderGivenByArgument()
         {
@@ -132,12 +140,7 @@ namespace Landador.Tests
             string wow = Sandbox.NewWow();
             using (var running = Process.Start(Path.Combine(wow, "_forever_", "Wow.exe")))
             {
-                Sandbox.RunWindow(f =>
-                {
-                    Button play = f.Controls.OfType<Button>().First(b => b.Text == "SPIELEN");
-                    if (play.Enabled) play.PerformClick();
-                    return Sandbox.Texts(f).Contains("WoW läuft schon.");
-                }, "--wow", wow, "--server", "http://127.0.0.1:9");
+                Sandbox.RunWindow(f => PressPlayUntil(f, "WoW läuft schon."), "--wow", wow, "--server", "http://127.0.0.1:9");
                 running.Kill();
                 running.WaitForExit();
             }
@@ -149,12 +152,7 @@ namespace Landador.Tests
         {
             string wow = Sandbox.NewWow();
             Sandbox.Settings("wow=" + wow);
-            Sandbox.RunWindow(f =>
-            {
-                Button play = f.Controls.OfType<Button>().First(b => b.Text == "SPIELEN");
-                if (play.Enabled) play.PerformClick();
-                return Sandbox.Texts(f).Contains("WoW Forever startet");
-            }, "--server", "http://127.0.0.1:9");
+            Sandbox.RunWindow(f => PressPlayUntil(f, "WoW Forever startet"), "--server", "http://127.0.0.1:9");
             Sandbox.EndGames(wow);
             Assert.Equal(File.ReadAllBytes(Path.Combine(Sandbox.Bin, "Landador-Starter.exe")), File.ReadAllBytes(Shortcuts.InstalledExe));
 
