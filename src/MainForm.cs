@@ -137,6 +137,7 @@ namespace Landador
 
             Shown += delegate
             {
+                LayoutBottom();
                 Check(auto);
                 if (SpanWanted()) StartWatch();
                 // The snapshot is taken after 4 s so the check has time to update the window, then

@@ -32,9 +32,16 @@ namespace Landador.Tests
             Sandbox.Settings();
             string wow = Sandbox.NewWow();
             string texts = "";
-            Sandbox.RunWindow(f => (texts = Sandbox.Texts(f)).Contains("nicht erreichbar"),
+            CheckBox link = null, autoStart = null;
+            Sandbox.RunWindow(f =>
+                {
+                    link = f.Controls.OfType<CheckBox>().First(c => c.Text.StartsWith("Verknüpfung"));
+                    autoStart = f.Controls.OfType<CheckBox>().First(c => c.Text == "WoW danach gleich starten");
+                    return (texts = Sandbox.Texts(f)).Contains("nicht erreichbar");
+                },
                 "--test", "--wow", Path.Combine(wow, "_forever_"), "--server", "http://127.0.0.1:9");
             Assert.Contains("WoW Forever:  " + wow, texts);
+            Assert.True(autoStart.Top >= link.Bottom, "the auto-start box lies under the shortcut box");
         }
 
         [Fact]
