@@ -188,7 +188,7 @@ namespace Landador {
       var a = o != null && o.ContainsKey("addon") ? o["addon"] as Dictionary<string, object> : null;
       if (a == null) throw new Exception("Die Website liefert keine Addon-Angaben.");
       string S(string k) { return a.ContainsKey(k) ? Convert.ToString(a[k]) : ""; }
-      var rel = new Release { Version = S("version"), File = S("file"), Size = a.ContainsKey("size") ? Convert.ToInt64(a["size"]) : 0L };
+      var rel = new Release { Version = S("version"), File = S("file"), Size = a.ContainsKey("size") ? Convert.ToInt64(a["size"]) : 0L, Sha256 = S("sha256").ToLowerInvariant() };
       // Diese Werte landen in einem Dateinamen und einer Download-Adresse:
       // ein defektes Release darf höchstens „keins“ heißen, nie etwas Falsches
       if (!Regex.IsMatch(rel.Version ?? "", @"^\d+(\.\d+){1,3}$"))

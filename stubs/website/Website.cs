@@ -60,12 +60,7 @@ namespace Landador.Stubs
             else if (path == "/download/starter.json")
             {
                 string exe = Newest("Landador-Starter", ".exe").FirstOrDefault();
-                if (exe != null)
-                {
-                    var d = Describe(exe, false);
-                    d["sha256"] = Sha256(exe);
-                    body = Json(d);
-                }
+                if (exe != null) body = Json(Describe(exe, false));
             }
             else if (path == "/api/addon-feed.lua") body = Read("addon-feed.lua");
             else if (path.StartsWith("/download/")) body = Read(path.Substring("/download/".Length));
@@ -121,7 +116,7 @@ namespace Landador.Stubs
             d["version"] = v.Value;
             d["file"] = "/download/" + file;
             d["size"] = new FileInfo(Path.Combine(dir, file)).Length;
-            if (withToc) d["sha256"] = Sha256(file);
+            d["sha256"] = Sha256(file);
             return d;
         }
 

@@ -58,6 +58,17 @@ namespace Landador.Tests
                 Sandbox.Addon(site.Dir, "Landador", "1.1.0");
                 Sandbox.RunWindow(f => Sandbox.Texts(f).Contains("(vorher 1.0.0) – frisch installiert"), "--test", "--wow", wow, "--server", site.Url);
             }
+            // A release whose archive does not match its checksum is not installed.
+            using (var site = new Canned())
+            {
+                byte[] zip = File.ReadAllBytes(Sandbox.Addon(Sandbox.NewDir("zips"), "Landador", "1.2.0"));
+                site.Answers["/download/Landador-1.2.0.zip"] = zip;
+                site.Set("/api/public", "{\"addon\":{\"version\":\"1.2.0\",\"file\":\"/download/Landador-1.2.0.zip\",\"size\":"
+                    + zip.Length + ",\"sha256\":\"" + new string('0', 64) + "\"}}");
+                string texts = "";
+                Sandbox.RunWindow(f => (texts = Sandbox.Texts(f)).Contains("nicht geklappt") || texts.Contains("Fertig"), "--test", "--wow", wow, "--server", site.Url);
+                Assert.Contains("Prüfsumme", texts);
+            }
             Assert.Equal("1.1.0", Addon.TocVersion(AddOn(wow, "Landador")));
             string backup = Directory.GetDirectories(Path.Combine(wow, "_forever_", "Interface", "Landador-Backups")).Single();
             Assert.StartsWith("Landador-1.0.0-", Path.GetFileName(backup));
