@@ -692,11 +692,13 @@ namespace Landador
 
         void Restart(string exe)
         {
-            // Each earlier argument is passed on in quotes with inner quotes escaped, and any old
-            // --nach-update is removed so the marker appears only once.
+            // Each earlier argument is passed on in quotes with inner quotes escaped (and the
+            // backslashes before them or at its end doubled), and any old --nach-update is removed
+            // so the marker appears only once.
             var args = new System.Collections.Generic.List<string>(System.Linq.Enumerable.Select(
                 System.Linq.Enumerable.Where(Program.Args, a => !a.Equals("--nach-update", StringComparison.OrdinalIgnoreCase)),
-                a => "\"" + a.Replace("\"", "\\\"") + "\""));
+                a => "\"" + System.Text.RegularExpressions.Regex.Replace(
+                    System.Text.RegularExpressions.Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""));
             args.Add("--nach-update");
             try
             {
