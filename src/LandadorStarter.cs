@@ -110,9 +110,9 @@ namespace Landador {
 
     public static string BattleNet() {
       foreach (var view in new[] { RegistryView.Registry32, RegistryView.Registry64 }) {
-        var v2 = RegValue(view, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Battle.net", "InstallLocation");
-        if (v2 != null) {
-          var ex = Path.Combine(v2, "Battle.net.exe");
+        var location = RegValue(view, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Battle.net", "InstallLocation");
+        if (location != null) {
+          var ex = Path.Combine(location, "Battle.net.exe");
           if (File.Exists(ex)) return ex;
         }
       }
@@ -247,12 +247,12 @@ namespace Landador {
       using (var archive = ZipFile.OpenRead(zip)) {
         foreach (var entry in archive.Entries) {
           string name = entry.FullName.Replace('\\', '/');
-          var parts0 = name.Split('/');
+          var parts = name.Split('/');
           // Every entry must sit under "<addonName>/", so after extraction the add-on folder is
           // the only thing in the stage. Parts containing ".." or ":" are refused before any path
           // is built.
           if (!name.StartsWith(addonName + "/", StringComparison.Ordinal) ||
-              parts0.Any(p => p == ".." || p.Contains(":"))) throw new Exception("Unerwarteter Eintrag im Addon-ZIP: " + name);
+              parts.Any(p => p == ".." || p.Contains(":"))) throw new Exception("Unerwarteter Eintrag im Addon-ZIP: " + name);
           // The limit uses the sizes declared in the entries and counts them before extraction, so
           // a small archive that would expand beyond 120 MB is stopped early.
           unpacked += entry.Length;
@@ -370,11 +370,11 @@ namespace Landador {
     public static void Install(string wow, string zip, string version) { Install(wow, zip, version, Name); }
 
     public static void Install(string wow, string zip, string version, string name) {
-      string wlkRoot = Path.Combine(wow, "_forever_", "Interface");
+      string interfaceDir = Path.Combine(wow, "_forever_", "Interface");
       string addOns = AddOnsDir(wow);
       string dest = AddonDir(wow, name);
       Directory.CreateDirectory(addOns);
-      string stage = Path.Combine(wlkRoot, "Landador-Neu");
+      string stage = Path.Combine(interfaceDir, "Landador-Neu");
       string src;
       try {
         src = Unpack(zip, version, stage, name);

@@ -182,20 +182,20 @@ namespace Landador
             {
                 // Same 2.9 threshold as NarrowConfig: a 3840x1080 client counts as wide, 1920x1080
                 // does not.
-                bool gameSide = cw >= ch * 2.9;
-                bool cornered = (GetWindowLong(h, GWL_STYLE) & FRAME) != 0;
-                if (gameSide && fresh)
+                bool wide = cw >= ch * 2.9;
+                bool framed = (GetWindowLong(h, GWL_STYLE) & FRAME) != 0;
+                if (wide && fresh)
                 {
                     // einheitlich auf dem Hauptbildschirm starten und dort erst vorbereiten
                     if (cur != mainBounds) { Place(h, mainBounds); Store.Log("WoW startete breit – erst einmal auf den Hauptbildschirm"); }
                 }
-                else if (gameSide)
+                else if (wide)
                 {
                     // If the window is already on target but frame bits came back, they are
                     // stripped again at most five times in total; the counter is static and never
                     // reset here.
                     if (cur != t) Apply(h, cfg);
-                    else if (cornered && frameFixes < 5) { frameFixes++; Place(h, t); }
+                    else if (framed && frameFixes < 5) { frameFixes++; Place(h, t); }
                 }
                 else if (cur != mainBounds)
                 {
