@@ -270,9 +270,7 @@ namespace Landador
                 r.Box.Enabled = !busy && wow != null;
                 r.State.Font = new Font("Segoe UI", 9f); r.State.TextAlign = ContentAlignment.MiddleRight;
                 r.State.AutoEllipsis = true;
-                // A local copy per pass gives each handler its own row.
-                ExtraRow rr = r;
-                r.Box.CheckedChanged += delegate { ExtraToggled(rr); };
+                r.Box.CheckedChanged += delegate { ExtraToggled(r); };
                 extraRows.Add(r);
                 Controls.Add(r.Box); Controls.Add(r.State);
                 ExtraStateText(r);
@@ -329,8 +327,7 @@ namespace Landador
                 {
                     SetExtraState(rel.Name, "wird geladen …", Gold);
                     Status("Lade " + rel.Title + " " + rel.Version + " …", Gold);
-                    string src = server; Release rr = rel;
-                    string dl = Addon.Download(src, rr, delegate(int p)
+                    string dl = Addon.Download(server, rel, delegate(int p)
                     {
                         // Progress is clamped to 0–100, because ProgressBar throws outside its
                         // range.
@@ -407,8 +404,7 @@ namespace Landador
                     if (restart != null)
                     {
                         Status("Neuer Starter geladen – starte neu …", Gold);
-                        Action a = delegate { Restart(restart); };
-                        Ui(a);
+                        Ui(delegate { Restart(restart); });
                         // After a successful self-update the thread returns without touching busy,
                         // so the buttons stay disabled until the form closes for the restart.
                         return;
@@ -430,8 +426,7 @@ namespace Landador
                     if (have == null || Addon.Compare(have, rel.Version) < 0)
                     {
                         Status((have == null ? "Lade Landador " : "Lade das Update auf ") + rel.Version + " …", Gold);
-                        string src = server; Release r = rel;
-                        string dl = Addon.Download(src, r, delegate(int p)
+                        string dl = Addon.Download(server, rel, delegate(int p)
                         {
                             Ui(delegate { bar.Value = Math.Max(0, Math.Min(100, p)); });
                         });
