@@ -90,7 +90,7 @@ namespace Landador
                 && Regex.IsMatch(r.Version ?? "", @"^\d+(\.\d+){1,3}$")
                 && r.File == "/download/" + r.Name + "-" + r.Version + ".zip"
                 && Regex.IsMatch(r.Sha256 ?? "", "^[0-9a-f]{64}$")
-                && r.Size > 0 && r.Size <= 40L * 1024 * 1024;
+                && r.Size > 0 && r.Size <= Addon.MaxZip;
         }
 
         private static string Clean(string t, int max)

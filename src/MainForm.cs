@@ -131,7 +131,7 @@ namespace Landador
             lnkWeb.TextAlign = ContentAlignment.MiddleRight;
             lnkWeb.LinkClicked += delegate { try { Process.Start("https://landador.example/#addon"); } catch { } };
             Controls.Add(lnkWeb);
-            lblVer = new Label { Text = "Starter 1.6.0", ForeColor = Grey, Font = new Font("Segoe UI", 8f), TextAlign = ContentAlignment.MiddleRight };
+            lblVer = new Label { Text = "Starter " + Store.Version, ForeColor = Grey, Font = new Font("Segoe UI", 8f), TextAlign = ContentAlignment.MiddleRight };
             Controls.Add(lblVer);
             LayoutBottom();
 
@@ -410,7 +410,7 @@ namespace Landador
                         return;
                     }
                     if (SelfUpdate.NewerVersion != null)
-                        Ui(delegate { lblVer.Text = "Starter 1.6.0 · neu: " + SelfUpdate.NewerVersion + " auf landador.example"; lblVer.ForeColor = Ember; });
+                        Ui(delegate { lblVer.Text = "Starter " + Store.Version + " · neu: " + SelfUpdate.NewerVersion + " auf landador.example"; lblVer.ForeColor = Ember; });
                 }
                 try
                 {

@@ -49,9 +49,9 @@ namespace Landador
                 || !Regex.IsMatch(sha, "^[0-9a-f]{64}$")
                 || size < 50 * 1024 || size > 20L * 1024 * 1024)
                 return null;
-            // Only a version above this build's 1.6.0 goes on. NewerVersion stays set if the
+            // Only a version above this build's own goes on. NewerVersion stays set if the
             // download or the swap below throws.
-            if (Addon.Compare(ver, "1.6.0") <= 0) return null;
+            if (Addon.Compare(ver, Store.Version) <= 0) return null;
             NewerVersion = ver;
             string exe = System.Reflection.Assembly.GetExecutingAssembly().Location;
             string dir = Path.GetDirectoryName(exe);
@@ -93,7 +93,7 @@ namespace Landador
                 File.Move(exe, alt);
                 try { File.Move(neu, exe); }
                 catch (Exception) { File.Move(alt, exe); throw; }
-                Store.Log("Starter 1.6.0 -> " + ver);
+                Store.Log("Starter " + Store.Version + " -> " + ver);
                 NewerVersion = null;
                 // Returns the path of the swapped file; null means no update was made.
                 return exe;
