@@ -4,8 +4,10 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -690,10 +692,8 @@ namespace Landador
             // Each earlier argument is passed on in quotes with inner quotes escaped (and the
             // backslashes before them or at its end doubled), and any old --nach-update is removed
             // so the marker appears only once.
-            var args = new System.Collections.Generic.List<string>(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(Program.Args, a => !a.Equals("--nach-update", StringComparison.OrdinalIgnoreCase)),
-                a => "\"" + System.Text.RegularExpressions.Regex.Replace(
-                    System.Text.RegularExpressions.Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""));
+            var args = Program.Args.Where(a => !a.Equals("--nach-update", StringComparison.OrdinalIgnoreCase))
+                .Select(a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"").ToList();
             args.Add("--nach-update");
             try
             {
